@@ -1,0 +1,16 @@
+namespace RemoteDesktop.Core.Settings;
+
+/// <summary>
+/// AuthSalt is required. The password and session limits have defaults.
+/// </summary>
+public record AppSettings(
+    byte[] AuthSalt,
+    byte[]? PersistentPasswordKey = null,
+    int SessionPasswordLength = 8,
+    int MaxConcurrentSessions = 5)
+{
+    /// <summary>
+    /// A key array that is null or empty both count as having no persistent password.
+    /// </summary>
+    public bool HasPersistentPassword => PersistentPasswordKey is { Length: > 0 };
+}

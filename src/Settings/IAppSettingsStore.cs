@@ -1,0 +1,7 @@
+namespace RemoteDesktop.Core.Settings;
+
+public interface IAppSettingsStore
+{
+    AppSettings LoadOrCreate();
+    void Save(AppSettings settings);
+}
