@@ -168,7 +168,7 @@ public sealed class ReliableUdpPeer : IRtcPeer, IDisposable
         // A fresh 16-byte salt is made for each offer and sent in it, so the answerer derives the
         // same key.
         _salt = RandomNumberGenerator.GetBytes(16);
-        _crypto = DirectChannelCrypto.Derive(HandshakeSecret, _salt, createOffer: true);
+        _crypto = DirectChannelCrypto.Derive(HandshakeSecret, _salt, isInitiator: true);
         EnsureListening();
         await EnsureReflexiveAsync();
         var offer = new UdpOffer("reliable-udp", Convert.ToBase64String(_salt), BuildCandidates());
@@ -180,7 +180,7 @@ public sealed class ReliableUdpPeer : IRtcPeer, IDisposable
         var offer = JsonSerializer.Deserialize<UdpOffer>(remoteOfferSdp);
         if (offer?.Kind != "reliable-udp") throw new InvalidOperationException("Güvenilir UDP teklifi değil.");
         _salt = Convert.FromBase64String(offer.Salt);
-        _crypto = DirectChannelCrypto.Derive(HandshakeSecret, _salt, createOffer: false);
+        _crypto = DirectChannelCrypto.Derive(HandshakeSecret, _salt, isInitiator: false);
         EnsureListening();
         await EnsureReflexiveAsync();
         var remote = ParseCandidates(offer.Candidates);
@@ -316,7 +316,7 @@ public sealed class ReliableUdpPeer : IRtcPeer, IDisposable
                 var ip = await ResolveIPv4Async(host);
                 if (ip is null) { _diag?.Invoke($"stun={host}:{port} ad çözülemedi, atlanıyor"); continue; }
                 var r = await StunClient.DiscoverAsync(_socket, ip, port, TimeSpan.FromMilliseconds(1500));
-                if (r is not null) { _reflexive = $"{r.Value.Host}:{r.Value.Port}"; _diag?.Invoke($"stun={host}({ip}):{port} reflexive={_reflexive}"); return; }
+                if (r is not null) { _reflexive = $"{r.Value.Ip}:{r.Value.Port}"; _diag?.Invoke($"stun={host}({ip}):{port} reflexive={_reflexive}"); return; }
                 _diag?.Invoke($"stun={host}({ip}):{port} yanıt yok");
             }
             catch { /* sıradaki STUN sunucusunu dene */ }
