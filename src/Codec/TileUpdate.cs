@@ -266,6 +266,9 @@ public static class TilePacketSerializer
                 if (len < 0 || len > 16 * 1024 * 1024) return null;
 
                 var payload = br.ReadBytes(len);
+                // ReadBytes returns what is left rather than throwing, so a cut payload is
+                // caught here.
+                if (payload.Length != len) return null;
                 tiles.Add(new TileUpdate(x, y, w, h, enc, payload, cacheSlot));
             }
 
@@ -275,8 +278,8 @@ public static class TilePacketSerializer
         }
         catch (Exception ex) when (ex is EndOfStreamException or IOException or ArgumentException)
         {
-            // Truncated input surfaces as EndOfStreamException from the reads and is reported as
-            // malformed rather than thrown.
+            // Input cut inside a field surfaces as EndOfStreamException from the reads and is
+            // reported as malformed rather than thrown.
             return null;
         }
     }
