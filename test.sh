@@ -1,7 +1,9 @@
 #!/usr/bin/env bash
-# Builds the library and its tests, then runs every test inside a network namespace
-# that has loopback alone, so no test can reach another address.
+# Builds everything, then runs every test, and the example, inside a network namespace that has
+# loopback alone, so nothing can reach another address.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build tests/RemoteDesktop.Core.Tests
-unshare --net sh -c 'ip link set lo up && dotnet test tests/RemoteDesktop.Core.Tests --no-build'
+dotnet build RemoteDesktop.Core.slnx
+unshare --net sh -c 'ip link set lo up &&
+  dotnet test RemoteDesktop.Core.slnx --no-build &&
+  dotnet run --no-build --project examples/LoopbackSession'

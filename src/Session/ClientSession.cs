@@ -244,7 +244,7 @@ public sealed class ClientSession
             case "auth.result":
                 var result = ChannelMessageSerializer.ReadResult(message);
                 Diag?.Invoke($"result:{result}");
-                if (result == RemoteDesktop.Core.Auth.AuthResult.Accepted)
+                if (result == RemoteDesktop.Core.Auth.AuthResult.Ok)
                 {
                     // The key is set before the version and capability messages, so those already
                     // go out under it.
@@ -257,7 +257,7 @@ public sealed class ClientSession
                 }
                 else
                 {
-                    AuthenticationFailed?.Invoke(result);
+                    AuthenticationFailed?.Invoke(result ?? RemoteDesktop.Core.Auth.AuthResult.Rejected);
                 }
                 break;
             case "session.version":
