@@ -247,9 +247,9 @@ public class TransportTests(UdpServers servers) : IClassFixture<UdpServers>
     {
         var (a, b) = MemorySignalingClient.Pair();
         using var viewer = new DualTransportPeer("dual-2", new ReliableUdpPeer("pw", true, sessionId: "dual-2"),
-            new ServerRelayPeer("dual-2", true, new SignalingRelayChannel(a, "dual-2")), relayGraceMs: 50);
+            new ServerRelayPeer("dual-2", true, new SignalingRelayChannel(a, "dual-2")), relayGraceMs: 500);
         using var host = new DualTransportPeer("dual-2", new ReliableUdpPeer("pw", false, sessionId: "dual-2"),
-            new ServerRelayPeer("dual-2", false, new SignalingRelayChannel(b, "dual-2")), relayGraceMs: 50);
+            new ServerRelayPeer("dual-2", false, new SignalingRelayChannel(b, "dual-2")), relayGraceMs: 500);
         await Task.WhenAll(Fired(h => viewer.Connected += h), Fired(h => host.Connected += h));
 
         Assert.Equal("sunucu relay", viewer.ActiveTransport);
