@@ -30,12 +30,7 @@ public class ClientSessionTests : IDisposable
         _viewerPeer.Dispose();
     }
 
-    private static Task<T> Next<T>(Action<Action<T>> subscribe)
-    {
-        var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        subscribe(v => tcs.TrySetResult(v));
-        return tcs.Task.WaitAsync(Wait);
-    }
+    private static Task<T> Next<T>(Action<Action<T>> subscribe) => TransportTests.Next(subscribe);
 
     private async Task<ClientSession> Connect(string password = "Gizli-Parola-42", string? files = null, IVideoDecoderFactory? video = null)
     {

@@ -56,7 +56,16 @@ public class TransportTests(UdpServers servers) : IClassFixture<UdpServers>
         return tcs.Task.WaitAsync(Wait);
     }
 
-    private static Task<T> Next<T>(Action<Action<T>> subscribe)
+    private static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    internal static Task<T> Next<T>(Action<Action<T>> subscribe)
     {
         var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
         subscribe(v => tcs.TrySetResult(v));
@@ -259,10 +268,7 @@ public class TransportTests(UdpServers servers) : IClassFixture<UdpServers>
     [Fact]
     public async Task Lan_signaling_carries_messages_both_ways_and_skips_bad_lines()
     {
-        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = FreePort();
 
         using var host = new TcpLanSignalingChannel();
         using var client = new TcpLanSignalingChannel();
@@ -281,10 +287,7 @@ public class TransportTests(UdpServers servers) : IClassFixture<UdpServers>
     [Fact]
     public async Task Lan_signaling_skips_a_line_that_is_not_json()
     {
-        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = FreePort();
 
         using var host = new TcpLanSignalingChannel();
         host.StartHost(port);
