@@ -17,18 +17,14 @@ public sealed class MemorySignalingClient : ISignalingClient
         return (a, b);
     }
 
-    public event Action<string, string>? IncomingSession;
+    // The tests hand both ends one session id, so no session is ever requested.
+    public event Action<string, string>? IncomingSession { add { } remove { } }
     public event Action<string, byte[]>? HandshakeReceived;
     public event Action<string, byte[]>? RelayDataReceived;
 
     public Task ConnectAsync(DeviceIdentity identity, CancellationToken cancellationToken = default) => Task.CompletedTask;
 
-    public Task<string> RequestSessionAsync(string targetDeviceId)
-    {
-        var sessionId = Guid.NewGuid().ToString("N");
-        _other.IncomingSession?.Invoke(sessionId, targetDeviceId);
-        return Task.FromResult(sessionId);
-    }
+    public Task<string> RequestSessionAsync(string targetDeviceId) => throw new NotSupportedException();
 
     public Task SendHandshakeAsync(string sessionId, byte[] payload)
     {
