@@ -9,7 +9,7 @@ namespace RemoteDesktop.Core.Signaling;
 /// Relays session bytes through the signaling client, tagging each send with the session id and
 /// passing on only payloads that carry the same id.
 /// </summary>
-public sealed class SignalingRelayChannel : IRelayChannel
+public sealed class SignalingRelayChannel : IRelayChannel, IDisposable
 {
     private readonly ISignalingClient _signaling;
     private readonly string _sessionId;

@@ -684,8 +684,8 @@ public sealed class ReliableUdpPeer : IRtcPeer, IDisposable
                     if (_pendingSend.Remove(dg.Seq)) _pendingBytes -= wire.Length;
                     else { _txRetransmits++; _congestion.OnLoss(); }
                     // Without a route yet the datagram is parked by its sequence number and
-                    // DrainPending sends it once an address is known.
-                    if (_remoteHost == null) _pendingSend[dg.Seq] = dg;
+                    // DrainPending sends it once an address is known; its bytes count again.
+                    if (_remoteHost == null) { _pendingSend[dg.Seq] = dg; _pendingBytes += wire.Length; }
                     else TrySend(wire);
                 }
                 DrainPending();

@@ -49,8 +49,8 @@ public static class VersionComparer
                 yil >= 0 && sn >= 0)
             {
                 // Year and the second field are folded into one number: "+2024.1530" gives 2024 *
-                // 10000 + 1530 = 20241530. A second field above 9999 spills into the year digits.
-                ht = yil * 10000 + sn;
+                // 1000000 + 1530, so a second field of up to six digits never reaches the year.
+                ht = yil * 1_000_000 + sn;
             }
         }
 

@@ -31,8 +31,9 @@ namespace RemoteDesktop.Core.Video
                 // Samples each target pixel's centre. For y = 0 with dy = 2 << 16 this gives
                 // 32768: source row 60 with weight 128, halfway to row 61.
                 int syFix = y * dy + (dy >> 1) - 32768; // alan ortalı eşleme
-                int y0k = Math.Clamp((syFix >> 16) + y0, 0, sourceHeight - 1);
-                int y1 = Math.Min(y0k + 1, sourceHeight - 1);
+                int sy = (syFix >> 16) + y0;
+                int y0k = Math.Clamp(sy, 0, sourceHeight - 1);
+                int y1 = Math.Clamp(sy + 1, 0, sourceHeight - 1);
                 // Weights are 8-bit so each product fits in an int. The four weights total 65536,
                 // which the final >> 16 divides out.
                 int wy = Math.Clamp(syFix & 0xFFFF, 0, 65535) >> 8;
@@ -40,8 +41,9 @@ namespace RemoteDesktop.Core.Video
                 for (int x = 0; x < targetWidth; x++)
                 {
                     int sxFix = x * dx + (dx >> 1) - 32768;
-                    int x0k = Math.Clamp((sxFix >> 16) + x0, 0, sourceWidth - 1);
-                    int x1 = Math.Min(x0k + 1, sourceWidth - 1);
+                    int sx = (sxFix >> 16) + x0;
+                    int x0k = Math.Clamp(sx, 0, sourceWidth - 1);
+                    int x1 = Math.Clamp(sx + 1, 0, sourceWidth - 1);
                     int wx = Math.Clamp(sxFix & 0xFFFF, 0, 65535) >> 8;
                     int a = y0k * stride + x0k * 4, b = y0k * stride + x1 * 4, c = y1 * stride + x0k * 4, d = y1 * stride + x1 * 4;
                     for (int i = 0; i < 3; i++)

@@ -161,6 +161,29 @@ public class TransportTests(UdpServers servers) : IClassFixture<UdpServers>
     }
 
     [Fact]
+    public async Task Udp_data_sent_before_a_route_stays_counted_until_acknowledged()
+    {
+        using var viewer = new ReliableUdpPeer("pw", new UdpSocket(), true, "early-session");
+        using var host = new ReliableUdpPeer("pw", new UdpSocket(), false, "early-session");
+        var offer = await viewer.CreateOfferAsync();
+        viewer.SendData("early");
+        var parked = viewer.BufferedAmount;
+        // The timer yields the parked datagram again at about 200 and 600 ms, still without a route.
+        await Task.Delay(1000);
+        Assert.Equal(parked, viewer.BufferedAmount);
+
+        var text = Next<string>(h => host.DataMessageReceived += h);
+        await viewer.ApplyAnswerAsync(await host.CreateAnswerAsync(offer));
+        Assert.Equal("early", await text);
+        var deadline = DateTime.UtcNow + Wait;
+        while (viewer.BufferedAmount != 0)
+        {
+            Assert.True(DateTime.UtcNow < deadline, $"still buffered: {viewer.BufferedAmount}");
+            await Task.Delay(20);
+        }
+    }
+
+    [Fact]
     public async Task Lost_unreliable_fragment_leads_to_a_keyframe_request()
     {
         var sent = 0;
@@ -214,7 +237,8 @@ public class TransportTests(UdpServers servers) : IClassFixture<UdpServers>
     {
         var (a, b) = MemorySignalingClient.Pair();
         using var viewer = new ServerRelayPeer("relay-1", true, new SignalingRelayChannel(a, "relay-1"));
-        using var host = new ServerRelayPeer("relay-1", false, new SignalingRelayChannel(b, "relay-1"));
+        var hostChannel = new SignalingRelayChannel(b, "relay-1");
+        using var host = new ServerRelayPeer("relay-1", false, hostChannel);
         var connected = Fired(h => viewer.Connected += h);
         viewer.Activate();
         viewer.Activate();
@@ -235,6 +259,11 @@ public class TransportTests(UdpServers servers) : IClassFixture<UdpServers>
         var closed = Fired(h => host.Closed += h);
         host.Close();
         await closed;
+        // Closing the peer releases its channel from the signaling client.
+        var afterClose = new List<byte[]>();
+        hostChannel.Received += afterClose.Add;
+        await a.SendRelayDataAsync("relay-1", [1]);
+        Assert.Empty(afterClose);
     }
 
     [Fact]

@@ -42,6 +42,8 @@ public class UpdateTests
     [InlineData("5.0.0.47", "5.0.0.9", true)]
     [InlineData("1.1", "1.1.0.0", false)]
     [InlineData("1.1.0.73+2024.1530", "1.1.0.73+2024.1529", true)]
+    [InlineData("2.0.0+2026.010209", "2.0.0+2025.123117", true)]
+    [InlineData("2.0.0+2025.123117", "2.0.0+2026.010209", false)]
     [InlineData("1.2+bad", "1.1", true)]
     [InlineData("1.2.x", "1.1", false)]
     [InlineData("2.0", "-1.0", false)]

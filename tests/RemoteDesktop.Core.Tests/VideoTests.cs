@@ -73,6 +73,25 @@ public class VideoTests
     }
 
     [Fact]
+    public void Fit_enlarging_keeps_the_edge_pixels()
+    {
+        // A 4x4 ramp 0, 80, 160, 240 enlarged three times: the first target column lies before
+        // the first source column and must not blend towards the second. The 8-bit weights
+        // truncate, so the third column is 26 rather than 26.7.
+        var source = new byte[4 * 4 * 4];
+        for (int i = 0; i < source.Length; i += 4)
+            source.AsSpan(i, 3).Fill((byte)(i / 4 % 4 * 80));
+        var target = new byte[12 * 12 * 4];
+        FrameTools.Fit(source, 4, 4, target, 12, 12);
+
+        for (int y = 0; y < 12; y++)
+        {
+            Assert.Equal([0, 0, 26, 53], Enumerable.Range(0, 4).Select(x => target[(y * 12 + x) * 4]));
+            Assert.Equal(240, target[(y * 12 + 11) * 4]);
+        }
+    }
+
+    [Fact]
     public void Nv12_round_trip_keeps_colours_close()
     {
         const int width = 64, height = 32;
