@@ -34,10 +34,12 @@ hostPeer.DataMessageReceived += json =>
     var message = ChannelMessageSerializer.TryUnwrap(json);
     if (message?.Kind != ChannelMessage.ResponseKind)
         return;
-    var result = gate.Submit(ChannelMessageSerializer.ReadResponse(message)!);
+    var result = gate.Submit(ChannelMessageSerializer.ReadResponse(message)!, out _, out var transportKey);
     hostPeer.SendData(ChannelMessageSerializer.Result(result));
     if (result != AuthResult.Ok)
         return;
+    // Everything after the result goes under the key derived from the password, as the viewer's.
+    hostPeer.SetDataKey(transportKey!);
     var encoder = new ScreenTileEncoder();
     for (var i = 0; i < 3; i++)
     {

@@ -784,9 +784,11 @@ public sealed partial class ScreenTileEncoder
 					{
 						continue;
 					}
-					// The first four pixels are compared before the whole first row and then the
-					// sampled rows. This rejects most of the up to 129×129 offsets cheaply.
-					if (!centreRow.Slice(0, 16).SequenceEqual(reference.AsSpan((sourceY * width + sourceX) * 4, 16))
+					// The first four pixels (fewer in a narrow edge tile) are compared before the
+					// whole first row and then the sampled rows. This rejects most of the up to
+					// 129×129 offsets cheaply.
+					int probe = Math.Min(16, w * 4);
+					if (!centreRow.Slice(0, probe).SequenceEqual(reference.AsSpan((sourceY * width + sourceX) * 4, probe))
 						|| !centreRow.SequenceEqual(reference.AsSpan((sourceY * width + sourceX) * 4, w * 4))
 						|| !RowsEqual(pixels, tileX, tileY, reference, sourceX, sourceY, width, w, h))
 					{
@@ -1002,6 +1004,12 @@ public sealed partial class ScreenTileEncoder
 			AddPhase(ref _phPalette, start);
 		}
 
+		// Still more than 256 colours: JPEG where allowed, before the state below is written, as
+		// EncodeJpeg records only what the decoder will show.
+		if (colours < 0 && allowJpeg && w * h >= MinJpegPixels)
+		{
+			return EncodeJpeg(raw, stride, x, y, w, h, decoderState, useCache);
+		}
 		// The decoder state gets the pixels as they will actually be shown, after any colour
 		// reduction. Later scans of a still screen compare against this.
 		WriteDecoderState(raw, stride, x, y, w, h, decoderState);
@@ -1019,11 +1027,6 @@ public sealed partial class ScreenTileEncoder
 			AddPhase(ref _phCompress, start);
 			return Emit(x, y, w, h, colours <= 16 ? TileEncoding.Palette4 : TileEncoding.Palette8, packed, useCache);
 		}
-		if (allowJpeg && w * h >= MinJpegPixels)
-		{
-			return EncodeJpeg(raw, stride, x, y, w, h, decoderState, useCache);
-		}
-
 		start = Now();
 		byte[] compressed = Compress(raw);
 		AddPhase(ref _phCompress, start);

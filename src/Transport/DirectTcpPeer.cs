@@ -20,16 +20,18 @@ namespace RemoteDesktop.Core.Transport;
 /// WebRTC'nin aksine yol keşfi ayrı bir servere ihtiyaç duymaz: teklifi
 /// yanıtlayan taraf yerel adreslerini ve dinlediği TCP portunu paylaşır,
 /// teklifi yapan taraf bu adreslere bağlanır. Sunucu hiçbir görüntü baytını
-/// göndermez ve araya giremez: sıra numaralı çerçeveler oturum parolasından ve
-/// teklifle gelen rastgele tuzdan türetilen anahtarla
-/// (<see cref="DirectChannelCrypto"/>, AES-256-GCM) şifrelenip bütünlük
-/// doğrulanarak iletilir.
+/// göndermez. Sıra numaralı çerçeveler <see cref="DirectChannelCrypto"/> (AES-256-GCM)
+/// ile şifrelenip bütünlük doğrulanarak iletilir. The handshake key comes from the session
+/// id and the offer's salt, which the signaling server sees; <see cref="SetDataKey"/> then
+/// moves both directions to the key that authentication derived from the password.
 /// </summary>
 public sealed class DirectTcpPeer : IRtcPeer, IDisposable
 {
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(3);
     private static readonly byte[] HelloBytes = Encoding.ASCII.GetBytes("AC-DIRECT-1");
     private static readonly byte[] HelloAckBytes = Encoding.ASCII.GetBytes("AC-DIRECT-OK");
+    /// <summary>Not sent: marks the place in the outbox from which writes use a new key.</summary>
+    private const FrameKind KeySwitch = (FrameKind)byte.MaxValue;
 
     private readonly string _sessionId;
     private readonly CancellationTokenSource _cts = new();
@@ -38,6 +40,7 @@ public sealed class DirectTcpPeer : IRtcPeer, IDisposable
     private TcpClient _socket;
     private byte[] _salt = Array.Empty<byte>();
     private FramedMessageStream _channel;
+    private bool _isInitiator;
     private long _pendingBytes;
 
     /// <summary>Karşı tarafa gönderilen teklif kaydı: tür ve tuz.</summary>
@@ -269,6 +272,7 @@ public sealed class DirectTcpPeer : IRtcPeer, IDisposable
     private void Start(TcpClient socket, bool isInitiator, FramedMessageStream channel = null)
     {
         _socket = socket;
+        _isInitiator = isInitiator;
         // Both handshake paths pass the channel they already used; a new channel here would
         // restart the nonce counter under the same key.
         _channel = channel ?? new FramedMessageStream(socket.GetStream(), DirectChannelCrypto.Derive(_sessionId, _salt, isInitiator));
@@ -309,9 +313,15 @@ public sealed class DirectTcpPeer : IRtcPeer, IDisposable
     {
         try
         {
+            var writer = _channel;
             foreach (var (kind, payload) in _outbox.GetConsumingEnumerable(token))
             {
-                await _channel.WriteAsync(kind, payload, token);
+                if (kind == KeySwitch)
+                {
+                    writer = new FramedMessageStream(_socket.GetStream(), DirectChannelCrypto.FromKey(payload, _isInitiator));
+                    continue;
+                }
+                await writer.WriteAsync(kind, payload, token);
                 // Yazma bittikten sonra düşür: BufferedAmount'a bakan gönderici
                 // yazılmakta olan yükü de hesaba katar.
                 Interlocked.Add(ref _pendingBytes, -payload.Length);
@@ -350,6 +360,18 @@ public sealed class DirectTcpPeer : IRtcPeer, IDisposable
             // so BufferedAmount does not stay too high.
             Interlocked.Add(ref _pendingBytes, -payload.Length);
         }
+    }
+
+    /// <summary>
+    /// Reads switch at once, since the key is set between two received messages; writes switch
+    /// behind what is already queued, such as the host's auth.result.
+    /// </summary>
+    public void SetDataKey(byte[] key)
+    {
+        if (_channel == null || _outbox.IsAddingCompleted)
+            return;
+        _channel = new FramedMessageStream(_socket.GetStream(), DirectChannelCrypto.FromKey(key, _isInitiator));
+        try { _outbox.Add((KeySwitch, key)); } catch (InvalidOperationException) { }
     }
 
     public void AddIceCandidate(string candidateJson)

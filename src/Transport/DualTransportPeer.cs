@@ -46,6 +46,14 @@ public sealed class DualTransportPeer : IRtcPeer, IDisposable
     /// </summary>
     private int _confirmed;
 
+    /// <summary>
+    /// Guards _winner, ActiveTransport and _dataKey, which Win, AcceptInbound and SetDataKey set
+    /// from different threads.
+    /// </summary>
+    private readonly object _winLock = new();
+    /// <summary>The data key last set, handed on to a path that takes over afterwards.</summary>
+    private byte[]? _dataKey;
+
     public event Action<string>? IceCandidateGenerated;
     public event Action? Connected;
     public event Action? Closed;
@@ -134,9 +142,13 @@ public sealed class DualTransportPeer : IRtcPeer, IDisposable
         // this path wins and raises Connected here.
         bool wasWin = Interlocked.Exchange(ref _decided, 1) == 0;
         // Overrides a winner chosen by Win: the path that actually carries data takes precedence
-        // over the one that connected first.
-        _winner = peer;
-        ActiveTransport = name;
+        // over the one that connected first, and gets the data key set on that one.
+        lock (_winLock)
+        {
+            if (_dataKey != null && !ReferenceEquals(_winner, peer)) peer.SetDataKey(_dataKey);
+            _winner = peer;
+            ActiveTransport = name;
+        }
         CloseLosers(peer);
         if (wasWin) Connected?.Invoke();
         return true;
@@ -145,8 +157,15 @@ public sealed class DualTransportPeer : IRtcPeer, IDisposable
     private void Win(IRtcPeer peer, string name)
     {
         if (Interlocked.Exchange(ref _decided, 1) != 0) return;
-        _winner = peer;
-        ActiveTransport = name;
+        lock (_winLock)
+        {
+            // A path whose first message came in meanwhile has already taken over and stays.
+            if (_winner == null)
+            {
+                _winner = peer;
+                ActiveTransport = name;
+            }
+        }
         Connected?.Invoke();
     }
 
@@ -214,7 +233,14 @@ public sealed class DualTransportPeer : IRtcPeer, IDisposable
 
     public void SendFrame(Capture.CapturedFrame frame) => _winner?.SendFrame(frame);
 
-    public void SetDataKey(byte[] key) => _winner?.SetDataKey(key);
+    public void SetDataKey(byte[] key)
+    {
+        lock (_winLock)
+        {
+            _dataKey = key;
+            _winner?.SetDataKey(key);
+        }
+    }
 
     public void AbandonBufferedData() => _winner?.AbandonBufferedData();
 

@@ -9,7 +9,8 @@ namespace RemoteDesktop.Core.Transport;
 /// Tunnels du lieu qua relay cua server thay vi UDP P2P (dung khi P2P/STUN
 /// khong kha dung). Implement IRtcPeer nen khong can signaling hay ICE. Frame
 /// container [kind(1)][payload(len)] (kind 0 = text, 1 = binary), bao bang
-/// DirectChannelCrypto (khoa dan xuat tu sessionId + salt); relay chi thay ciphertext.
+/// DirectChannelCrypto (khoa dan xuat tu sessionId + salt). The relay knows the session id, so
+/// only the key that SetDataKey installs after authentication keeps it to ciphertext.
 /// Nguoi tao goi Activate() sau khi relay san sang de Connected phat.
 /// </summary>
 public sealed class ServerRelayPeer : IRtcPeer, IDisposable

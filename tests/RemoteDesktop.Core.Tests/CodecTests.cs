@@ -128,6 +128,19 @@ public class CodecTests
     }
 
     [Fact]
+    public void Drag_search_takes_an_edge_tile_two_pixels_wide()
+    {
+        const int width = 258, height = 256;
+        var encoder = new ScreenTileEncoder();
+        var decoder = new ScreenTileDecoder();
+        Send(decoder, encoder.Encode(new CapturedFrame(width, height, Pixels(width, height, (_, _) => 0xFFFFFFFF))));
+
+        // All of it changes, flat but for the last two columns: the drag search samples those.
+        var next = Pixels(width, height, (x, y) => x < 256 || y / 16 % 2 == 0 ? 0xFF808080 : 0xFF000000);
+        Assert.Equal(next, Send(decoder, encoder.Encode(new CapturedFrame(width, height, next)))!.Bgra);
+    }
+
+    [Fact]
     public void Overlapping_copy_moves_the_block_intact_either_way()
     {
         const int width = 8, height = 8;

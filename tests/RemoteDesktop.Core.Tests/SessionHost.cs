@@ -32,7 +32,11 @@ public sealed class SessionHost : IDisposable
         {
             var message = ChannelMessageSerializer.TryUnwrap(json)!;
             if (message.Kind == ChannelMessage.ResponseKind)
-                Peer.SendData(ChannelMessageSerializer.Result(Gate.Submit(ChannelMessageSerializer.ReadResponse(message)!)));
+            {
+                var result = Gate.Submit(ChannelMessageSerializer.ReadResponse(message)!, out _, out var transportKey);
+                Peer.SendData(ChannelMessageSerializer.Result(result));
+                if (transportKey != null) Peer.SetDataKey(transportKey);
+            }
             else
                 Received.Add(message);
         };

@@ -116,6 +116,23 @@ public class TransportTests(UdpServers servers) : IClassFixture<UdpServers>
     }
 
     [Fact]
+    public async Task Direct_tcp_data_key_shuts_out_a_holder_of_the_session_key()
+    {
+        using var viewer = new DirectTcpPeer("session-1");
+        using var host = new DirectTcpPeer("session-1");
+        await Connect(viewer, host);
+
+        // The host stays on the key of the session id and the offer's salt, which the signaling server could derive too.
+        var received = new List<string>();
+        host.DataMessageReceived += received.Add;
+        var closed = Fired(h => host.Closed += h);
+        viewer.SetDataKey(RandomNumberGenerator.GetBytes(32));
+        viewer.SendData("after authentication");
+        await closed;
+        Assert.Empty(received);
+    }
+
+    [Fact]
     public async Task Frame_sealed_with_another_key_is_refused()
     {
         var salt = RandomNumberGenerator.GetBytes(16);
@@ -292,6 +309,33 @@ public class TransportTests(UdpServers servers) : IClassFixture<UdpServers>
 
         Assert.Equal("sunucu relay", viewer.ActiveTransport);
         await AssertCarries(viewer, host, [2]);
+    }
+
+    [Fact]
+    public async Task Dual_peer_hands_the_data_key_to_a_path_that_takes_over()
+    {
+        var (a, b) = MemorySignalingClient.Pair();
+        using var viewer = new DualTransportPeer("dual-3", new ReliableUdpPeer("pw", true, sessionId: "dual-3"),
+            new ServerRelayPeer("dual-3", true, new SignalingRelayChannel(a, "dual-3")));
+        using var hostDirect = new DirectTcpPeer("dual-3");
+        using var hostRelay = new ServerRelayPeer("dual-3", false, new SignalingRelayChannel(b, "dual-3"));
+        // Connected comes on the direct path, and the key is set on it.
+        var offer = System.Text.Json.JsonDocument.Parse(await viewer.CreateOfferAsync()).RootElement.GetProperty("Direct").GetString()!;
+        var connected = Fired(h => viewer.Connected += h);
+        await viewer.ApplyAnswerAsync(System.Text.Json.JsonSerializer.Serialize(new { Direct = await hostDirect.CreateAnswerAsync(offer), Fallback = "" }));
+        await connected;
+        var key = RandomNumberGenerator.GetBytes(32);
+        viewer.SetDataKey(key);
+
+        // The first message comes on the relay, which takes over and must read under the key from then on.
+        var first = Next<string>(h => viewer.DataMessageReceived += h);
+        hostRelay.SendData("first");
+        Assert.Equal("first", await first);
+        Assert.Equal("sunucu relay", viewer.ActiveTransport);
+        hostRelay.SetDataKey(key);
+        var second = Next<string>(h => viewer.DataMessageReceived += h);
+        hostRelay.SendData("second");
+        Assert.Equal("second", await second);
     }
 
     [Fact]
