@@ -36,13 +36,17 @@ public sealed class SystemAudioCapture : IDisposable {
         WasapiNative.IAudioClient? client = null;
         WasapiNative.IAudioCaptureClient? capture = null;
         IntPtr formatPtr = IntPtr.Zero;
+        // Kept here so the finally releases them too, before CoUninitialize.
+        object? enumeratorObject = null, deviceObject = null;
         try {
             var clsid = WasapiNative.MMDeviceEnumeratorClsid;
             var enumeratorIid = typeof(WasapiNative.IMMDeviceEnumerator).GUID;
             int hr = WasapiNative.CoCreateInstance(ref clsid, IntPtr.Zero, CLSCTX_ALL, ref enumeratorIid, out var enumerator);
+            enumeratorObject = enumerator;
             // Each failure records the step name and the HRESULT as eight hex digits in Problem.
             if (hr != 0) { Fail("enumerator", hr); return; }
             hr = ((WasapiNative.IMMDeviceEnumerator)enumerator).GetDefaultAudioEndpoint(eRender, eConsole, out var device);
+            deviceObject = device;
             if (hr != 0) { Fail("endpoint", hr); return; }
             var id = WasapiNative.IAudioClientIid;
             hr = device.Activate(ref id, CLSCTX_ALL, IntPtr.Zero, out var clientObject);
@@ -72,6 +76,8 @@ public sealed class SystemAudioCapture : IDisposable {
             if (formatPtr != IntPtr.Zero) WasapiNative.CoTaskMemFree(formatPtr);
             if (capture is not null) Marshal.ReleaseComObject(capture);
             if (client is not null) Marshal.ReleaseComObject(client);
+            if (deviceObject is not null) Marshal.ReleaseComObject(deviceObject);
+            if (enumeratorObject is not null) Marshal.ReleaseComObject(enumeratorObject);
             WasapiNative.CoUninitialize();
         }
     }

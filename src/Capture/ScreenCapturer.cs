@@ -188,14 +188,14 @@ public sealed class ScreenCapturer : IDisposable
     public bool Capture(bool drawCursor)
     {
         if (_disposed) return false;
-        if (_memDc == IntPtr.Zero || _screenDc == IntPtr.Zero) return false;
+        if (_memDc == IntPtr.Zero || _screenDc == IntPtr.Zero || _bitmap == null) return false;
 
         // CAPTUREBLT also copies layered windows.
         var ok = NativeMethods.BitBlt(_memDc, 0, 0, Bounds.Width, Bounds.Height,
             _screenDc, Bounds.X, Bounds.Y, NativeMethods.SRCCOPY | NativeMethods.CAPTUREBLT);
 
-        // If the rebuild fails too, the handles stay zero and later calls return false at the
-        // check above.
+        // If the rebuild fails too, it leaves no bitmap, whichever step threw, and later calls
+        // return false at the check above.
         if (!ok)
         {
             // Kaynaklari yeniden kur; bu kare atlanir, sonraki denemede tekrar yakalanir.

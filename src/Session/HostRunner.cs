@@ -108,10 +108,15 @@ public sealed class HostRunner
         var running = new List<Task>();
         while (!ct.IsCancellationRequested)
         {
-            // Only viewers past the handshake are counted. When full, wait for a finished viewer
-            // to release the semaphore, or recheck after 30 s, then loop back and test the count
-            // again.
-            if (ViewerCount >= MaxViewers) { await _slotFreed.WaitAsync(SlotRecheck, ct).ConfigureAwait(false); continue; }
+            // Viewers and handshakes in progress both take a slot. When full, wait for a finished
+            // viewer to release the semaphore, or recheck after 30 s, then loop back and test the
+            // count again; cancellation leaves the loop to wait for the running viewers below.
+            if (ViewerCount + Volatile.Read(in _handshaking) >= MaxViewers)
+            {
+                try { await _slotFreed.WaitAsync(SlotRecheck, ct).ConfigureAwait(false); }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
+                continue;
+            }
             ITransport transport;
             try
             {

@@ -170,12 +170,23 @@ public sealed class PrivacyHub : IDisposable
 
         if (granted == PrivacyReason.Enabled)
         {
+            bool stillOwner;
             lock (_lock)
             {
-                _ownerActive = true;
+                // Checked again under the lock that TurnOff releases ownership under: after an
+                // expiry since the check above, the flag stays clear and TurnOff tells everyone.
+                stillOwner = string.Equals(_ownership.Owner, id, StringComparison.Ordinal);
+                if (stillOwner)
+                {
+                    _ownerActive = true;
+                }
             }
 
-            Broadcast(true, PrivacyReason.Enabled);
+            if (stillOwner)
+            {
+                Broadcast(true, PrivacyReason.Enabled);
+            }
+
             return;
         }
 
@@ -291,9 +302,9 @@ public sealed class PrivacyHub : IDisposable
         try { _screen.Release(ownerId, reason); }
         catch (Exception) { }
 
-        _ownership.Release(ownerId);
         lock (_lock)
         {
+            _ownership.Release(ownerId);
             _ownerActive = false;
         }
 
@@ -325,9 +336,9 @@ public sealed class PrivacyHub : IDisposable
             _approvalForced = true;
         }
 
-        _ownership.Release(owner);
         lock (_lock)
         {
+            _ownership.Release(owner);
             _ownerActive = false;
         }
 

@@ -143,7 +143,8 @@ namespace RemoteDesktop.Core.Video
                             var result = activate.ActivateObject(ref iidSource, out source);
                             if (result != 0 || source == IntPtr.Zero) { Fail("ActivateObject", result); return null; }
 
-                            if (MediaFoundationNative.MFCreateAttributes(out var readerAttributes, 1) != 0) return null;
+                            var hrReaderAttrs = MediaFoundationNative.MFCreateAttributes(out var readerAttributes, 1);
+                            if (hrReaderAttrs != 0) { Fail("MFCreateAttributes", hrReaderAttrs); return null; }
                             try
                             {
                                 // Lets the reader convert the camera's native format to the RGB32

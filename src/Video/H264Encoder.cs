@@ -132,15 +132,16 @@ public sealed class H264Encoder : IDisposable
         // DRAIN makes the encoder release everything it holds. Collect then runs until it returns
         // null.
         H264Native.Check(transform.ProcessMessage(H264Native.MFT_MESSAGE_COMMAND_DRAIN, 0), "DRAIN");
-        while (Collect(transform) is { } frame) frames.Add(frame);
+        while (Collect(transform, oneSample: true) is { } frame) frames.Add(frame);
         return frames;
     }
 
     /// <summary>
     /// Pulls output until the encoder asks for more input and joins every pulled sample into one
-    /// EncodedFrame. KeyFrame is true if any of those samples carries CleanPoint.
+    /// EncodedFrame. KeyFrame is true if any of those samples carries CleanPoint. A drain pulls one
+    /// sample a call, since each held frame comes out as its own sample.
     /// </summary>
-    private static EncodedFrame? Collect(IMFTransform transform)
+    private static EncodedFrame? Collect(IMFTransform transform, bool oneSample = false)
     {
         List<byte[]>? nals = null;
         var keyFrame = false;
@@ -159,6 +160,7 @@ public sealed class H264Encoder : IDisposable
                 if (sample.GetUINT32(ref extension, out var clean) >= 0 && clean != 0) keyFrame = true;
             }
             finally { H264Native.ReleaseSample(sample); }
+            if (oneSample) break;
         }
         // A single sample is returned as is, without a copy. Several samples are concatenated in
         // pull order.

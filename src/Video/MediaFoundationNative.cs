@@ -12,6 +12,7 @@ internal static class MediaFoundationNative
     /// pattern as a negative int.
     /// </summary>
     public const int MF_SOURCE_READER_FIRST_VIDEO_STREAM = unchecked((int)0xFFFFFFFC);
+    public const int MF_SOURCE_READERF_ENDOFSTREAM = 0x00000002;
 
     /// <summary>
     /// MFStartup must come before any other Media Foundation call in the process.
