@@ -69,7 +69,7 @@ public sealed partial class ScreenTileDecoder
         _ => "?",
     };
 
-    public ScreenTileDecoder(int cacheCapacity = 4096)
+    public ScreenTileDecoder(int cacheCapacity = TileCache.DefaultCapacity)
     {
         _cache = new TileCache(cacheCapacity);
     }

@@ -172,7 +172,7 @@ public sealed partial class ScreenTileEncoder
 	private long _refreshTokens = RefreshBurstBytes;
 	private bool[] _tileChanged = Array.Empty<bool>();
 
-	public ScreenTileEncoder(Func<long> clock = null, int cacheCapacity = 4096, bool useJpeg = true)
+	public ScreenTileEncoder(Func<long> clock = null, int cacheCapacity = TileCache.DefaultCapacity, bool useJpeg = true)
 	{
 		// TickCount64 counts milliseconds, and the token refill assumes any injected clock does
 		// the same.
@@ -259,12 +259,12 @@ public sealed partial class ScreenTileEncoder
 
 		EnsureTileMap(width, height);
 		long phase = Now();
-		int changedPixels;
+		int changedTiles;
 		// Where the capture reported its changed rectangles, only the tiles under them are
 		// marked; otherwise every tile is compared with the previous frame.
 		IReadOnlyList<ScreenRect> scanRects = frame.Dirty;
 		// The first frame, or the first frame after a size change, marks every tile.
-		changedPixels = _previousTrue is not null
+		changedTiles = _previousTrue is not null
 			? scanRects is not null
 				? MarkTilesFromRects(scanRects, width, height)
 				: ScanChangedTiles(pixels, _previousTrue, width, height)
@@ -272,12 +272,12 @@ public sealed partial class ScreenTileEncoder
 		LastScanMicros = Micros(phase);
 
 		// A cursor or a ticking clock touches a tile or two; that still counts as a still screen.
-		bool still = changedPixels <= IdleTileThreshold;
+		bool still = changedTiles <= IdleTileThreshold;
 		_quietFrames = still ? _quietFrames + 1 : 0;
 		bool idle = _quietFrames >= QuietFramesBeforeRefresh && !AvoidLossless;
 
 		// && binds before ||, so AvoidLossless forces motion even on the first frame.
-		bool motion = AvoidLossless || !first && changedPixels > EffMotionThreshold;
+		bool motion = AvoidLossless || !first && changedTiles > EffMotionThreshold;
 
 		LastFrameWasLossy = motion;
 
@@ -326,13 +326,13 @@ public sealed partial class ScreenTileEncoder
 
 		if (!first)
 		{
-			if (changedPixels > 0)
+			if (changedTiles > 0)
 			{
 				_healFramesRemaining = HealActiveFrames;
 			}
 			if (_healFramesRemaining > 0)
 			{
-				ForceHealSlice(changedPixels);
+				ForceHealSlice(changedTiles);
 				_healFramesRemaining--;
 			}
 		}
