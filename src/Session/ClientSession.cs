@@ -41,7 +41,7 @@ public sealed class ClientSession
     /// <summary>
     /// Keeps the composed screen that tile packets and full H.264 frames are both applied onto.
     /// </summary>
-    private readonly ScreenTileDecoder _tileDecoder = new(4096);
+    private readonly ScreenTileDecoder _tileDecoder = new(TileCache.DefaultCapacity);
 
     // ---- H.264 path -------------------------------------------------------------------
     private readonly IVideoDecoderFactory? _videoDecoderFactory;
@@ -160,17 +160,17 @@ public sealed class ClientSession
                 System.Threading.Interlocked.Increment(ref _diagDeserializeNull);
                 return;
             }
-            var sw = System.Diagnostics.Stopwatch.GetTimestamp();
+            var decodeStart = System.Diagnostics.Stopwatch.GetTimestamp();
             var frame = _tileDecoder.Apply(packet);
-            System.Threading.Interlocked.Add(ref _diagDecodeUs, DiagMicros(sw));
+            System.Threading.Interlocked.Add(ref _diagDecodeUs, DiagMicros(decodeStart));
             // A null frame from the tile decoder means nothing is ready to show yet, so no event
             // is raised.
             if (frame is not null)
             {
                 System.Threading.Interlocked.Increment(ref _diagFramesDecoded);
-                var r0 = System.Diagnostics.Stopwatch.GetTimestamp();
+                var renderStart = System.Diagnostics.Stopwatch.GetTimestamp();
                 FrameReady?.Invoke(frame);
-                System.Threading.Interlocked.Add(ref _diagRenderUs, DiagMicros(r0));
+                System.Threading.Interlocked.Add(ref _diagRenderUs, DiagMicros(renderStart));
             }
         }
         catch (Exception)
@@ -230,7 +230,7 @@ public sealed class ClientSession
 
         switch (message.Kind)
         {
-            case "auth.challenge":
+            case ChannelMessage.ChallengeKind:
                 var challenge = ChannelMessageSerializer.ReadChallenge(message);
                 _peer.SendData(ChannelMessageSerializer.Response(
                     RemoteDesktop.Core.Auth.PasswordVerifier.CreateResponse(_password, challenge)));
@@ -241,7 +241,7 @@ public sealed class ClientSession
                     challenge.Nonce);
                 Diag?.Invoke("challenge-recv+response-sent");
                 break;
-            case "auth.result":
+            case ChannelMessage.ResultKind:
                 var result = ChannelMessageSerializer.ReadResult(message);
                 Diag?.Invoke($"result:{result}");
                 if (result == RemoteDesktop.Core.Auth.AuthResult.Ok)
@@ -251,7 +251,7 @@ public sealed class ClientSession
                     if (_pendingTransportKey != null) _peer.SetDataKey(_pendingTransportKey);
                     if (LocalVersion != null) _peer.SendData(ChannelMessageSerializer.Version(LocalVersion));
                     // Сообщить хосту, что клиент умеет декодировать H.264.
-                    if (_videoDecoderFactory != null) _peer.SendData(ChannelMessageSerializer.Capabilities("h264"));
+                    if (_videoDecoderFactory != null) _peer.SendData(ChannelMessageSerializer.Capabilities(ChannelMessage.H264Capability));
                     StartHeartbeat();
                     Authenticated?.Invoke();
                 }
@@ -260,43 +260,44 @@ public sealed class ClientSession
                     AuthenticationFailed?.Invoke(result ?? RemoteDesktop.Core.Auth.AuthResult.Rejected);
                 }
                 break;
-            case "session.version":
+            case ChannelMessage.VersionKind:
                 RemoteVersionReceived?.Invoke(ChannelMessageSerializer.ReadVersion(message));
                 break;
-            case "session.hoststats":
+            case ChannelMessage.HostStatsKind:
                 var stats = ChannelMessageSerializer.ReadHostStats(message);
                 if (stats.HasValue) HostStatsReceived?.Invoke(stats.Value);
                 break;
-            case "clipboard.text":
+            case ChannelMessage.ClipboardTextKind:
                 ClipboardTextReceived?.Invoke(ChannelMessageSerializer.ReadClipboardText(message));
                 break;
-            case "chat.text":
+            case ChannelMessage.ChatTextKind:
                 var chatText = ChannelMessageSerializer.ReadChatText(message);
                 // The conversation may reject an incoming text; the event fires only for texts it
                 // accepted.
                 if (Chat.Add(chatText, outgoing: false) != null)
                     ChatTextReceived?.Invoke(chatText);
                 break;
-            case "file.begin" or "file.chunk" or "file.end" or "file.cancel":
+            case ChannelMessage.FileBeginKind or ChannelMessage.FileChunkKind
+              or ChannelMessage.FileEndKind or ChannelMessage.FileCancelKind:
                 // Files is null when no target directory was given, so incoming file messages are
                 // then ignored.
                 Files?.TryHandle(message);
                 break;
-            case "clipboard.files.offer" or "clipboard.files.request"
-              or "clipboard.files.chunk" or "clipboard.files.end":
+            case ChannelMessage.ClipboardFilesOfferKind or ChannelMessage.ClipboardFilesRequestKind
+              or ChannelMessage.ClipboardFilesChunkKind or ChannelMessage.ClipboardFilesEndKind:
                 ClipboardFiles.TryHandle(message);
                 break;
-            case "session.expired":
+            case ChannelMessage.SessionExpiredKind:
                 SessionExpired?.Invoke();
                 break;
-            case "monitor.list":
+            case ChannelMessage.MonitorListKind:
                 MonitorListReceived?.Invoke(ChannelMessageSerializer.ReadMonitorList(message));
                 break;
-            case "cursor.shape":
+            case ChannelMessage.CursorShapeKind:
                 HandleCursorShape(message);
                 break;
             // ping лишь продлевает heartbeat (Touch выше).
-            case "session.ping":
+            case ChannelMessage.PingKind:
                 break;
         }
     }
@@ -376,7 +377,7 @@ public sealed class ClientSession
         if (_stopped)
             return false;
         // Пустой или слишком длинный текст не отправляем.
-        if (string.IsNullOrWhiteSpace(text) || text.Length > 2000)
+        if (string.IsNullOrWhiteSpace(text) || text.Length > ChannelMessage.ChatTextMaxLength)
             return false;
         // Сначала отправка: если канал уже закрыт/порван, в лог не попадает сообщение,
         // которое собеседник так и не получил.

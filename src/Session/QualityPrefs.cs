@@ -41,8 +41,6 @@ public readonly record struct QualityPrefs(
         BandwidthKBps <= 0 ? 0 : Math.Clamp(BandwidthKBps, MinBandwidthKBps, MaxBandwidthKBps),
         Lossless);
 
-    // ----------------------------------------------------------- target B
-
     /// <summary>
     /// The encoder's average-bitrate ceiling for this session, topped by the
     /// viewer's soft cap. The fallback value is Balanced's.
@@ -76,8 +74,6 @@ public readonly record struct QualityPrefs(
     public int EffectiveMaxFps => TargetFps > 0
         ? TargetFps
         : Preset == QualityPreset.Fast ? 30 : 0;
-
-    // ----------------------------------------------------------- target A
 
     /// <summary>
     /// Minimum spacing between two captured frames; 0 = unthrottled.
