@@ -34,8 +34,7 @@ public sealed class TcpLanSignalingChannel : ILanSignalingChannel
         {
             try
             {
-                var c = await _listener.AcceptTcpClientAsync(_cts.Token);
-                _client = c;
+                _client = await _listener.AcceptTcpClientAsync(_cts.Token);
                 // _client and _writer are assigned on a background task, so SendAsync returns
                 // without sending until a peer has connected.
                 BeginReadLoop(_client);

@@ -62,9 +62,9 @@ public sealed class FramedMessageStream
 
         var length = BinaryPrimitives.ReadInt32BigEndian(header);
         var kind = (FrameKind)header[4];
-        // 28 is the smallest length accepted; anything shorter or above MaxFrameSize throws
-        // instead of being read.
-        if (length < 28 || length > MaxFrameSize)
+        // A sealed frame holds at least the nonce and tag; anything shorter or above MaxFrameSize
+        // throws instead of being read.
+        if (length < DirectChannelCrypto.Overhead || length > MaxFrameSize)
             throw new InvalidDataException($"Geçersiz çerçeve uzunluğu: {length}");
 
         var sealedFrame = new byte[length];

@@ -114,8 +114,8 @@ public sealed class ReliableUdpPeer : IRtcPeer, IDisposable
         if (_remoteHost == null || _crypto == null) return;
         var p = new byte[4];
         BinaryPrimitives.WriteUInt32BigEndian(p, m);
-        byte[] sealed1 = _crypto.Seal(p);
-        TrySend(RudpDatagram.Serialize(new RudpDatagram(RudpType.Reset, 0, 0, sealed1)));
+        byte[] sealedPayload = _crypto.Seal(p);
+        TrySend(RudpDatagram.Serialize(new RudpDatagram(RudpType.Reset, 0, 0, sealedPayload)));
     }
 
     public event Action<string>? IceCandidateGenerated;
@@ -384,12 +384,12 @@ public sealed class ReliableUdpPeer : IRtcPeer, IDisposable
                 int length = Math.Min(MaxFragmentPayload, payload.Length - offset);
                 var fragment = new byte[length];
                 if (length > 0) Buffer.BlockCopy(payload, offset, fragment, 0, length);
-                byte[] sealed1 = _crypto.Seal(fragment);
+                byte[] sealedPayload = _crypto.Seal(fragment);
                 // Total and index share the 32-bit Ack field, 16 bits each, so one frame can carry
                 // at most 65535 fragments; e.g. fragment 2 of 3 is (3 << 16) | 2 = 0x00030002.
-                uint m = ((uint)total << 16) | (uint)fragmentIndex;        // üst 16 bit toplam, alt 16 bit sıra
+                uint totalAndIndex = ((uint)total << 16) | (uint)fragmentIndex;        // üst 16 bit toplam, alt 16 bit sıra
                 _txDataDatagrams++;
-                TrySend(RudpDatagram.Serialize(new RudpDatagram(RudpType.Unreliable, frameId, m, sealed1)));
+                TrySend(RudpDatagram.Serialize(new RudpDatagram(RudpType.Unreliable, frameId, totalAndIndex, sealedPayload)));
             }
         }
     }
@@ -406,7 +406,7 @@ public sealed class ReliableUdpPeer : IRtcPeer, IDisposable
         int fragIndex = (int)(dg.Ack & 0xFFFF), fragTotal = (int)(dg.Ack >> 16);
         var done = _reassembler.Add(dg.Seq, fragIndex, fragTotal, plain, out bool framesDropped);
         if (done != null)
-            _rxDeliveries.Add(((byte)1, done));
+            _rxDeliveries.Add((KindBinary, done));
         // A keyframe is requested only when the reassembler reports dropped frames, and
         // MaybeRequestKeyframe limits such requests to one every 250 ms.
         if (framesDropped) MaybeRequestKeyframe();
@@ -491,9 +491,9 @@ public sealed class ReliableUdpPeer : IRtcPeer, IDisposable
             {
                 foreach (var (kind, body) in deliveries)
                 {
-                    // Kind 1 is both KindBinary and the value HandleUnreliable uses for
-                    // reassembled frames, so unreliable frames reach BinaryMessageReceived.
-                    if (kind == (byte)1) BinaryMessageReceived?.Invoke(body);
+                    // HandleUnreliable delivers reassembled frames as KindBinary, so unreliable
+                    // frames reach BinaryMessageReceived.
+                    if (kind == KindBinary) BinaryMessageReceived?.Invoke(body);
                     else DataMessageReceived?.Invoke(Encoding.UTF8.GetString(body));
                 }
             }
@@ -507,9 +507,9 @@ public sealed class ReliableUdpPeer : IRtcPeer, IDisposable
         // arrives when the peer's address has changed.
         var deliverable = _reliability.OnReceive(dg, out var ack);
         if (ack != null) TrySendTo(RudpDatagram.Serialize(ack.Value), fromHost, fromPort);
-        foreach (var sealed1 in deliverable)
+        foreach (var sealedPayload in deliverable)
         {
-            var frame = _crypto?.Open(sealed1);
+            var frame = _crypto?.Open(sealedPayload);
             if (frame == null) continue;                              // açılamayan parça atlanır
             // The route is updated only from payloads that decrypt, so unauthenticated packets
             // cannot redirect outgoing traffic.
@@ -705,8 +705,8 @@ public sealed class ReliableUdpPeer : IRtcPeer, IDisposable
         lock (_gate)
         foreach (var fragment in BuildFragments(kind, payload))
         {
-            var sealed1 = _crypto.Seal(fragment);
-            foreach (var dg in _reliability.Send(sealed1))
+            var sealedPayload = _crypto.Seal(fragment);
+            foreach (var dg in _reliability.Send(sealedPayload))
             {
                 _txDataDatagrams++;
                 var wire = RudpDatagram.Serialize(dg);

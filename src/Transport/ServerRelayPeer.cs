@@ -44,8 +44,8 @@ public sealed class ServerRelayPeer : IRtcPeer, IDisposable
     // Salt cho khoa relay: 16 byte dau cua SHA256(sessionId).
     private static byte[] DeriveSalt(string sessionId)
     {
-        var suffix = SHA256.HashData(Encoding.UTF8.GetBytes(sessionId));
-        return suffix[..16];
+        var hash = SHA256.HashData(Encoding.UTF8.GetBytes(sessionId));
+        return hash[..16];
     }
 
     private void OnReceived(byte[] frame)

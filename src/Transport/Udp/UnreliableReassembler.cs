@@ -35,8 +35,8 @@ public sealed class UnreliableReassembler
         lossDetected = false;
 
         // Frame-id gap => at least one earlier frame was lost.
-        if (_highestFrameId >= 0 && (long)frameId > _highestFrameId + 1) lossDetected = true;
-        if ((long)frameId > _highestFrameId) _highestFrameId = (long)frameId;
+        if (_highestFrameId >= 0 && frameId > _highestFrameId + 1) lossDetected = true;
+        if (frameId > _highestFrameId) _highestFrameId = frameId;
 
         byte[]? complete = null;
         if (fragCount <= 1)
