@@ -1,7 +1,5 @@
 namespace RemoteDesktop.Core.Input;
 
-public enum MouseButton { Left, Right, Middle }
-
 /// <summary>
 /// The type tells which payload fields apply.
 /// </summary>

@@ -1,0 +1,3 @@
+namespace RemoteDesktop.Core.Input;
+
+public enum MouseButton { Left, Right, Middle }
