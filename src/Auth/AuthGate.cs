@@ -28,7 +28,7 @@ public class AuthGate
     /// injected for tests.
     /// </summary>
     public AuthGate(byte[] storedKey, byte[] salt,
-        int iterations = 100_000,
+        int iterations = PasswordVerifier.DefaultIterations,
         int maxAttempts = 5,
         TimeSpan? lockDuration = null,
         Func<DateTime>? now = null)
@@ -43,7 +43,7 @@ public class AuthGate
 
     public bool IsLocked
     {
-        get { lock (_lock) return IsLockedUnlocked(); }
+        get { lock (_lock) return IsLockedCore(); }
     }
 
     /// <summary>
@@ -69,7 +69,7 @@ public class AuthGate
         {
             credential = AuthCredential.None;
             transportKey = null;
-            if (IsLockedUnlocked()) return AuthResult.TooManyAttempts;
+            if (IsLockedCore()) return AuthResult.TooManyAttempts;
             var challenge = _pendingChallenge;
             // The challenge is cleared before checking, so a nonce is used once even when the
             // proof fails.
@@ -111,7 +111,7 @@ public class AuthGate
     /// Must be called while holding _lock. Once the lock has expired, this also resets the failure
     /// count, so a read clears state.
     /// </summary>
-    private bool IsLockedUnlocked()
+    private bool IsLockedCore()
     {
         if (_lockedUntil is not { } until) return false;
         if (_now() < until) return true;

@@ -57,6 +57,6 @@ public static class PasswordVerifier
 
     // Kimlik doğrulama anahtarından oturum nonce'u ile taşıma anahtarı türetir.
     public static byte[] DeriveTransportKey(byte[] authKey, byte[] nonce) =>
-        HKDF.DeriveKey(HashAlgorithmName.SHA256, authKey, 32, nonce,
+        HKDF.DeriveKey(HashAlgorithmName.SHA256, authKey, KeySize, nonce,
             Encoding.ASCII.GetBytes("uzaera-transport-v1"));
 }

@@ -80,13 +80,13 @@ public static class PasswordPolicy
 
         // A common phrase padded only with leading/trailing non-letters:
         // "123sifre!!", "fenerbahce1907".
-        var a = 0;
+        var start = 0;
         // Only the ends are trimmed. "12sifre34" becomes "sifre", but "si1fre" stays whole.
-        var b = folded.Length;
-        while (a < b && !char.IsLetter(folded[a])) a++;
-        while (b > a && !char.IsLetter(folded[b - 1])) b--;
+        var end = folded.Length;
+        while (start < end && !char.IsLetter(folded[start])) start++;
+        while (end > start && !char.IsLetter(folded[end - 1])) end--;
         // A string with no letters leaves an empty span, which is never looked up.
-        return b > a && set.Contains(folded[a..b]);
+        return end > start && set.Contains(folded[start..end]);
     }
 
     /// <summary>

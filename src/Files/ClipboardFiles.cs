@@ -68,24 +68,24 @@ public sealed class ClipboardFileChannel
     {
         switch (message.Kind)
         {
-            case "clipboard.files.offer":
+            case ChannelMessage.ClipboardFilesOfferKind:
                 FilesOffered?.Invoke(ChannelMessageSerializer.ReadClipboardFilesOffer(message));
                 return true;
 
-            case "clipboard.files.request":
+            case ChannelMessage.ClipboardFilesRequestKind:
                 var request = ChannelMessageSerializer.ReadClipboardFilesRequest(message);
                 // Fire and forget: the send runs after this method returns, and all its failures
                 // are reported through the End message, not here.
                 _ = SendContentAsync(request.Index);
                 return true;
 
-            case "clipboard.files.chunk":
+            case ChannelMessage.ClipboardFilesChunkKind:
                 var chunk = ChannelMessageSerializer.ReadClipboardFilesChunk(message);
                 // Invalid Base64 throws a FormatException out of TryHandle to the caller.
                 ContentChunk?.Invoke(chunk.Index, Convert.FromBase64String(chunk.Data));
                 return true;
 
-            case "clipboard.files.end":
+            case ChannelMessage.ClipboardFilesEndKind:
                 var end = ChannelMessageSerializer.ReadClipboardFilesEnd(message);
                 ContentCompleted?.Invoke(end.Index, end.Error);
                 return true;

@@ -1,3 +1,5 @@
+using RemoteDesktop.Core.Auth;
+
 namespace RemoteDesktop.Core.Settings;
 
 /// <summary>
@@ -6,7 +8,7 @@ namespace RemoteDesktop.Core.Settings;
 public record AppSettings(
     byte[] AuthSalt,
     byte[]? PersistentPasswordKey = null,
-    int SessionPasswordLength = 8,
+    int SessionPasswordLength = SessionPassword.DefaultLength,
     int MaxConcurrentSessions = 5)
 {
     /// <summary>

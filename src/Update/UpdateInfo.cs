@@ -40,8 +40,8 @@ public sealed class UpdateInfo
             Version? minimum = null;
             if (root.TryGetProperty("enDusuk", out var minimumElement))
                 Version.TryParse(minimumElement.GetString(), out minimum);
-            var base_ = root.TryGetProperty("taban", out var baseElement) ? baseElement.GetString() ?? "" : "";
-            if (base_.Length == 0) return null;
+            var baseUrl = root.TryGetProperty("taban", out var baseElement) ? baseElement.GetString() ?? "" : "";
+            if (baseUrl.Length == 0) return null;
 
             var files = new Dictionary<string, UpdateFile>(StringComparer.OrdinalIgnoreCase);
             if (root.TryGetProperty("dosyalar", out var filesElement) && filesElement.ValueKind == JsonValueKind.Object)
@@ -54,7 +54,7 @@ public sealed class UpdateInfo
                 }
             if (files.Count == 0) return null;
 
-            return new UpdateInfo { Version = version, Minimum = minimum, BaseUrl = base_, Files = files };
+            return new UpdateInfo { Version = version, Minimum = minimum, BaseUrl = baseUrl, Files = files };
         }
         catch
         {

@@ -30,15 +30,15 @@ public static class VersionComparer
 
         // Sayısal olmayan veya negatif parça içeren bozuk dizgeler burada düşer.
         var parcalar = bolumler[0].Split('.');
-        var hs = new int[parcalar.Length];
+        var numbers = new int[parcalar.Length];
         for (var i = 0; i < parcalar.Length; i++)
         {
-            if (!int.TryParse(parcalar[i], out hs[i]) || hs[i] < 0)
+            if (!int.TryParse(parcalar[i], out numbers[i]) || numbers[i] < 0)
                 return false;
         }
 
         // Biçim: +yyyy.aaggss
-        long ht = 0;
+        long timestamp = 0;
         // A build part that is missing or unreadable leaves the timestamp at 0, but the version
         // itself still parses.
         if (bolumler.Length == 2)
@@ -50,11 +50,11 @@ public static class VersionComparer
             {
                 // Year and the second field are folded into one number: "+2024.1530" gives 2024 *
                 // 1000000 + 1530, so a second field of up to six digits never reaches the year.
-                ht = yil * 1_000_000 + sn;
+                timestamp = yil * 1_000_000 + sn;
             }
         }
 
-        key = new Key(hs, ht);
+        key = new Key(numbers, timestamp);
         return true;
     }
 
